@@ -217,7 +217,7 @@ namespace SyraTix
                 Updater.NoLinks(exe);
                 // A leftover transaction.json in the backup folder means an update was
                 // interrupted, so launching is refused.
-                if (File.Exists(Path.Combine(settings.client, "SolnoLor-Launcher-Backup", "transaction.json")))
+                if (File.Exists(Path.Combine(settings.client, "L2Talrator-Launcher-Backup", "transaction.json")))
                     throw new IOException("An update needs recovery. Run Install / Repair first.");
                 Process.Start(new ProcessStartInfo(exe){ WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute=true });
                 Update("Game launched. Enjoy your journey in Aden.",100);
