@@ -27,15 +27,14 @@ namespace SyraTix
   /// <summary>Each request served, as its path, with " from N" when it asked for a range.</summary>
   public readonly List<string> Requests=new List<string>();
   public string PublicKey{get{return key.ToXmlString(false);}}
-  static string Sha(byte[] b){using(var h=SHA256.Create())return BitConverter.ToString(h.ComputeHash(b)).Replace("-","").ToLowerInvariant();}
   /// <summary>
   /// Publishes every file under folder, by its path relative to it, with the client's
   /// system/L2.exe, Engine.dll and Core.dll hashes as compatibility, and serves the signed manifest.
   /// </summary>
   public Manifest Publish(long release,string folder,string client)
   {var m=new Manifest{schema=1,release=release,created=DateTimeOffset.UtcNow.ToString("o"),expires=DateTimeOffset.UtcNow.AddDays(30).ToString("o"),compatibility=new Dictionary<string,string>()};
-   var list=new List<PatchFile>();foreach(var path in Directory.GetFiles(folder,"*",SearchOption.AllDirectories).OrderBy(p=>p,StringComparer.Ordinal)){var bytes=File.ReadAllBytes(path);var f=new PatchFile{path=path.Substring(folder.Length).TrimStart(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar,'/'),size=bytes.Length,sha256=Sha(bytes)};files[f.sha256]=bytes;list.Add(f);}
-   m.files=list.ToArray();foreach(var name in new[]{"L2.exe","Engine.dll","Core.dll"})m.compatibility[name]=Sha(File.ReadAllBytes(Path.Combine(client,"system",name)));Sign(m);return m;}
+   var list=new List<PatchFile>();foreach(var path in Directory.GetFiles(folder,"*",SearchOption.AllDirectories).OrderBy(p=>p,StringComparer.Ordinal)){var bytes=File.ReadAllBytes(path);var f=new PatchFile{path=path.Substring(folder.Length).TrimStart(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar,'/'),size=bytes.Length,sha256=Updater.HashBytes(bytes)};files[f.sha256]=bytes;list.Add(f);}
+   m.files=list.ToArray();foreach(var name in new[]{"L2.exe","Engine.dll","Core.dll"})m.compatibility[name]=Updater.HashBytes(File.ReadAllBytes(Path.Combine(client,"system",name)));Sign(m);return m;}
   /// <summary>Signs the manifest's payload bytes with SHA256, serves the envelope and returns it.</summary>
   public string Sign(Manifest m)
   {var payload=Encoding.UTF8.GetBytes(Json.Write(m));return envelope=Json.Write(new Envelope{payload=Convert.ToBase64String(payload),signature=Convert.ToBase64String(key.SignData(payload,CryptoConfig.MapNameToOID("SHA256")))});}
@@ -47,7 +46,7 @@ namespace SyraTix
    if(get&&path==Updater.ManifestRoute&&envelope!=null)Text(response,envelope);
    else if(get&&path=="/launcher/info")Text(response,Json.Write(new LauncherInfo{game_online=GameOnline,checked_at=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),news=News}));
    else if(get&&path.StartsWith("/launcher/files/")&&files.TryGetValue(path.Substring(16),out bytes))
-   {long from=range??0;if(from>=bytes.Length&&range!=null){response.StatusCode=HttpStatusCode.RequestedRangeNotSatisfiable;return Task.FromResult(response);}
+   {long from=range??0;if(range>=bytes.Length){response.StatusCode=HttpStatusCode.RequestedRangeNotSatisfiable;return Task.FromResult(response);}
     response.StatusCode=range==null?HttpStatusCode.OK:HttpStatusCode.PartialContent;response.Content=new ByteArrayContent(bytes,(int)from,bytes.Length-(int)from);
     if(range!=null)response.Content.Headers.ContentRange=new ContentRangeHeaderValue(from,bytes.Length-1,bytes.Length);}
    return Task.FromResult(response);}
