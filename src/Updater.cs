@@ -70,13 +70,13 @@ namespace SyraTix
   /// copies like any network failure.
   /// </summary>
   public async Task<string> LoadManifest(string bundled,System.Threading.CancellationToken ct)
-  {UsedOfflineManifest=false;try{string text=await GetText(ManifestRoute,2*1024*1024,ct).ConfigureAwait(false);Verify(text,MinimumRelease);AtomicText(Path.Combine(Cache,"manifest.json"),text);return text;}catch(OperationCanceledException){if(ct.IsCancellationRequested)throw;}catch(HttpRequestException){}catch(IOException){}
+  {UsedOfflineManifest=false;try{string text=await GetText(ManifestRoute,2*1024*1024,ct).ConfigureAwait(false);Verify(text,MinimumRelease);AtomicText(Path.Combine(Cache,"manifest.json"),text);return text;}catch(OperationCanceledException){if(ct.IsCancellationRequested)throw;}catch(HttpRequestException){}catch(IOException){}catch(FormatException){}catch(ArgumentException){}
    // Starting at MinimumRelease-1 lets a local release equal to the minimum qualify. Because the
    // comparison is strict, a tie keeps the earlier source: cache, then the bundled file, then the
    // embedded copy.
    string chosen=null;long best=MinimumRelease-1;
-   foreach(string path in new[]{Path.Combine(Cache,"manifest.json"),bundled}){if(!File.Exists(path))continue;try{string s=File.ReadAllText(path);Manifest m=Verify(s,MinimumRelease);if(m.release>best){chosen=s;best=m.release;}}catch(IOException){}catch(FormatException){}}
-   try{string packaged=EmbeddedText("stable.json");Manifest p=Verify(packaged,MinimumRelease);if(p.release>best){chosen=packaged;best=p.release;}}catch(IOException){}catch(FormatException){}
+   foreach(string path in new[]{Path.Combine(Cache,"manifest.json"),bundled}){if(!File.Exists(path))continue;try{string s=File.ReadAllText(path);Manifest m=Verify(s,MinimumRelease);if(m.release>best){chosen=s;best=m.release;}}catch(IOException){}catch(FormatException){}catch(ArgumentException){}}
+   try{string packaged=EmbeddedText("stable.json");Manifest p=Verify(packaged,MinimumRelease);if(p.release>best){chosen=packaged;best=p.release;}}catch(IOException){}catch(FormatException){}catch(ArgumentException){}
    if(chosen==null)throw new IOException("No valid local update is available. Please check your connection.");
    UsedOfflineManifest=true;report("Using verified local release; online update check unavailable.",0);
    return chosen;}
