@@ -174,9 +174,9 @@ namespace SyraTix
                 string cache=Path.Combine(data,"cache",Updater.HashBytes(Encoding.UTF8.GetBytes(root.ToUpperInvariant())).Substring(0,16));
                 pathLabel.Text=root; pathLabel.ToolTip=root;
                 await Task.Run(async()=>{
-                    using(var u=new Updater(root,cache,"<RSAKeyValue><Modulus>2c4aB9EbTxaOGUigDpux9wG7SEs/EI9UOw4Wwjs518WTNMGHVgfLCBxaWXiofeLRmTHiWG6BwVa4YVlk8NGJJvYhoBFNjuxGvQbYrZqy+fBEHU9SoVTaNwSeAkARjtBSVcrD7sagfEwsuyYvmXoatY5Fb5xS6awsTZi33EcciPPPMoh3EPf3oP6dpAXhrXX+JUXOsA7g2wcCmuKeuCLUku+TKDPgtEc+5WqWdhcV+2Z5FolvUDXxdUidCIh2cyfVouERw/zS2L3MdHm5L65VkhdHfseEu3jJthaiJVvthOP7QqMDIm2r0w17LBhj0iHAJximvzf6/hOx8tQs0IO3pbjnoIUMmWcy0PiLEyp0n8Z8n3LKS2hYCmJYRHmmoCoFuM0Xpb+1obLg6dAOwoUG91TA2fr1Z6CVZp+BdJrYMmOKDYUcsy5FnrNgNRgluza9QWWER2yQbWAlv7oZaBK1ismETUffTQmsBWakaxf7aqcK3xQ/gVgIl6HONK540aF5</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>",Update,()=>Launcher.GameClosed(root),null))
+                    using(var u=new Updater(root,cache,BuildInfo.PublicKey,Update,()=>Launcher.GameClosed(root),null))
                     {
-                        u.ReleaseFloor=8;
+                        u.ReleaseFloor=BuildInfo.Release;
                         u.PreserveConnection=false;
                         // The manifest text is only used after Verify returns.
                         u.Recover();string manifestText=await u.LoadManifest(Path.Combine(appDir,"patch","stable.json"),cancelSource.Token);Manifest m=u.Verify(manifestText,u.MinimumRelease);u.CheckCompatibility(m);var changed=u.Check(m);
@@ -232,7 +232,7 @@ namespace SyraTix
             if (string.IsNullOrEmpty(settings.loginHost))
             {
                 try {
-                    using (var u = new Updater(appDir, Path.Combine(data, "public"), "<RSAKeyValue><Modulus>2c4aB9EbTxaOGUigDpux9wG7SEs/EI9UOw4Wwjs518WTNMGHVgfLCBxaWXiofeLRmTHiWG6BwVa4YVlk8NGJJvYhoBFNjuxGvQbYrZqy+fBEHU9SoVTaNwSeAkARjtBSVcrD7sagfEwsuyYvmXoatY5Fb5xS6awsTZi33EcciPPPMoh3EPf3oP6dpAXhrXX+JUXOsA7g2wcCmuKeuCLUku+TKDPgtEc+5WqWdhcV+2Z5FolvUDXxdUidCIh2cyfVouERw/zS2L3MdHm5L65VkhdHfseEu3jJthaiJVvthOP7QqMDIm2r0w17LBhj0iHAJximvzf6/hOx8tQs0IO3pbjnoIUMmWcy0PiLEyp0n8Z8n3LKS2hYCmJYRHmmoCoFuM0Xpb+1obLg6dAOwoUG91TA2fr1Z6CVZp+BdJrYMmOKDYUcsy5FnrNgNRgluza9QWWER2yQbWAlv7oZaBK1ismETUffTQmsBWakaxf7aqcK3xQ/gVgIl6HONK540aF5</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", (s, p) => { }, () => { }, null)) {
+                    using (var u = new Updater(appDir, Path.Combine(data, "public"), BuildInfo.PublicKey, (s, p) => { }, () => { }, null)) {
                         var info = Json.Read<LauncherInfo>(await u.GetText("/launcher/info", 16384, CancellationToken.None));
                         // Milliseconds since the Unix epoch. A status more than 300000 ms (5
                         // minutes) away from local time is rejected, whether it lies ahead or
