@@ -112,7 +112,7 @@ namespace SyraTix
      long existing=File.Exists(part)?new FileInfo(part).Length:0;
      // A part file at or beyond the full size cannot be resumed, so the download restarts.
      if(existing>=f.size){File.Delete(part);existing=0;}
-     using(var request=new HttpRequestMessage(HttpMethod.Get,"https://updates.example/launcher/files/"+f.sha256))
+     using(var request=new HttpRequestMessage(HttpMethod.Get,Origin+"/launcher/files/"+f.sha256))
      {
       if(existing>0)request.Headers.Range=new RangeHeaderValue(existing,null);
       using(var response=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,ct).ConfigureAwait(false))
