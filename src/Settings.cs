@@ -2,7 +2,7 @@ namespace SyraTix {
 
 
 public class Settings {
-  public System.Nullable<bool> preserveConnection;
+  public bool? preserveConnection;
 
   /// <summary>
   /// Changes and returns the given instance; a null argument gets fresh defaults instead.
