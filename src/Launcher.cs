@@ -43,13 +43,13 @@ namespace SyraTix
         public Launcher()
         {
             Title = "SolnoLor — Puertas de Aden"; Width = 1100; Height = 689;
-            this.MinWidth = 870; this.MinHeight = 545;
+            MinWidth = 870; MinHeight = 545;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             WindowStyle = WindowStyle.None;
             ResizeMode = ResizeMode.CanMinimize;
             Background = Brushes.Black;
             using (var icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("talrator.ico"))
-                Icon = System.Windows.Media.Imaging.BitmapFrame.Create(icon, System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+                Icon = BitmapFrame.Create(icon, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
             appDir = AppDomain.CurrentDomain.BaseDirectory;
             // A portable.txt file beside the launcher keeps all launcher data in a LauncherData
             // folder next to it. Otherwise the data goes in the user's local application data
@@ -174,7 +174,7 @@ namespace SyraTix
                 string cache=Path.Combine(data,"cache",Updater.HashBytes(Encoding.UTF8.GetBytes(root.ToUpperInvariant())).Substring(0,16));
                 pathLabel.Text=root; pathLabel.ToolTip=root;
                 await Task.Run(async()=>{
-                    using(var u=new Updater(root,cache,BuildInfo.PublicKey,Update,()=>Launcher.GameClosed(root),null))
+                    using(var u=new Updater(root,cache,BuildInfo.PublicKey,Update,()=>GameClosed(root),null))
                     {
                         u.ReleaseFloor=BuildInfo.Release;
                         u.PreserveConnection=false;
