@@ -54,7 +54,7 @@ namespace SyraTix
             // A portable.txt file beside the launcher keeps all launcher data in a LauncherData
             // folder next to it. Otherwise the data goes in the user's local application data
             // folder.
-            data = File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "portable.txt")) ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LauncherData") : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolnoLor", "Launcher");
+            data = File.Exists(Path.Combine(appDir, "portable.txt")) ? Path.Combine(appDir, "LauncherData") : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolnoLor", "Launcher");
             Directory.CreateDirectory(data);
             // A missing or unreadable settings file falls back to defaults. ForPublicServer is
             // applied either way.
