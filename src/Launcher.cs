@@ -138,7 +138,7 @@ namespace SyraTix
         {
             // When ready, the PLAY hotspot is cleared so the art shows through. Otherwise it is
             // covered with an opaque "CHECK CLIENT".
-            ready = value; play.Content = value ? (object)null : "CHECK CLIENT";
+            ready = value; play.Content = value ? null : "CHECK CLIENT";
             play.FontSize = 34; play.Foreground = gold; play.Background = value ? Brushes.Transparent : new SolidColorBrush(Color.FromArgb(245,25,24,21));
         }
         /// <summary>
