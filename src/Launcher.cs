@@ -254,10 +254,9 @@ namespace SyraTix
                 } catch { server.Text = "Server status unavailable"; server.Foreground = gold; }
                 return;
             }
-            string host = settings.loginHost;
             try {
                 using (var c = new TcpClient()) {
-                    var task = c.ConnectAsync(host, settings.loginPort);
+                    var task = c.ConnectAsync(settings.loginHost, settings.loginPort);
                     // The probe gives up after 4 seconds. Awaiting the task afterwards rethrows
                     // any connect error.
                     if (await Task.WhenAny(task, Task.Delay(4000)) != task) throw new IOException();
